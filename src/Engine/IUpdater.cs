@@ -1,0 +1,11 @@
+namespace Briteza.Phoenix.Updater.Engine
+{
+  internal interface IUpdater
+  {
+    void CheckForUpdate();
+
+    void UpdateApplication();
+
+    void UpdateLauncher();
+  }
+}
