@@ -27,7 +27,7 @@ namespace Briteza.Phoenix.Updater.Tests
     /// </summary>
     public sealed class UpdaterEnvironment : IDisposable
     {
-        private const string KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Tobii Peltemex\Computer Control";
+        private const string KeyPath = @"SOFTWARE\Tobii Peltemex\Computer Control";
         private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ComputerControl";
 
         private readonly string _root = Path.Combine(Path.GetTempPath(), "updater-tests-" + Guid.NewGuid().ToString("N"));
@@ -60,9 +60,9 @@ namespace Briteza.Phoenix.Updater.Tests
 
         /// <summary>
         /// Empties the releases, the application folder, the updater's downloads and logs, and the
-        /// registry, then sets InstallPath and ServerUrl where given.
+        /// registry, then sets ServerUrl and, where asked, InstallPath.
         /// </summary>
-        public void Reset(bool installPath = true, bool serverUrl = true)
+        public void Reset(bool installPath = true)
         {
             foreach (var folder in new[] { Releases, App, Paths.DownloadFolderPath, Paths.LogsPath })
             {
@@ -76,20 +76,22 @@ namespace Briteza.Phoenix.Updater.Tests
             Directory.CreateDirectory(App);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Tobii Peltemex", false);
             Registry.LocalMachine.DeleteSubKeyTree(UninstallPath, false);
-            if (installPath)
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
             {
-                Registry.SetValue(KeyPath, "InstallPath", App);
-            }
+                if (installPath)
+                {
+                    key.SetValue("InstallPath", App);
+                }
 
-            if (serverUrl)
-            {
-                Registry.SetValue(KeyPath, "ServerUrl", ServerUrl);
+                key.SetValue("ServerUrl", ServerUrl);
+                // Mono keeps registry writes in memory until a flush; the service may run in another process.
+                key.Flush();
             }
         }
 
         public void SetServerUrl(string serverUrl)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Tobii Peltemex\Computer Control"))
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
             {
                 key.DeleteValue("ServerUrl", false);
                 if (serverUrl != null)
