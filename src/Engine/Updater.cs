@@ -152,7 +152,7 @@ namespace Briteza.Phoenix.Updater.Engine
         private void DownloadResources()
         {
             var workers = _downloadWorker == null
-                ? new System.Collections.Generic.List<IDownloadWorker> { new NeuralClassifiersDownloadWorker(_log, _client) }
+                ? new System.Collections.Generic.List<IDownloadWorker> { new FeatureFlagsDownloadWorker(_log, _client), new FeatureFlagsEarlyAccessDownloadWorker(_log, _client), new NeuralClassifiersDownloadWorker(_log, _client) }
                 : new System.Collections.Generic.List<IDownloadWorker> { _downloadWorker };
 
             foreach (var worker in workers)
