@@ -35,6 +35,8 @@ namespace UpdateServer
                 var context = listener.GetContext();
                 using (var response = context.Response)
                 {
+                    // Mono's listener can drop a kept-alive connection that the client then reuses.
+                    response.KeepAlive = false;
                     var route = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/');
                     var path = Path.GetFullPath(Path.Combine(releases, route));
                     Console.WriteLine($"{context.Request.HttpMethod} /{route}");
