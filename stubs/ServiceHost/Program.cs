@@ -26,7 +26,12 @@ namespace ServiceHost
             }
 
             var serviceExe = Path.GetFullPath(args[0]);
-            AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", serviceExe + ".config");
+            if (AppDomain.CurrentDomain.IsDefaultAppDomain())
+            {
+                // The service runs in a domain of its own, so that it reads its own exe's config.
+                var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(serviceExe), ConfigurationFile = serviceExe + ".config" };
+                return AppDomain.CreateDomain(Path.GetFileName(serviceExe), null, setup).ExecuteAssembly(typeof(Program).Assembly.Location, args);
+            }
 
             var runService = typeof(ServiceBase).GetField("RunService", Hidden);
             runService.SetValue(null, Delegate.CreateDelegate(runService.FieldType, typeof(Program).GetMethod(nameof(Register), Hidden)));
