@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -37,6 +38,22 @@ namespace Briteza.Phoenix.Updater.Tests
             Assert.True(File.Exists(Path.Combine(Paths.DownloadUpdatePackageFolderPath, Constants.FeaturesConfigFileName)));
             Assert.True(File.Exists(Path.Combine(Paths.DownloadUpdatePackageFolderPath, Constants.FeaturesConfigEarlyAccessFileName)));
             Assert.Equal("classifier", File.ReadAllText(Path.Combine(Paths.ContentNeuralClassifiersFolderPath, "yolov3-tiny.cfg")));
+            Assert.True(RegistryKeys.IsUpdateAvailable);
+        }
+
+        [Fact]
+        public void CheckRunsAgainAfterOneThatFailedOnAnAnswerThatIsNotJson()
+        {
+            var route = Path.Combine(_environment.Releases, ServiceUrls.CurrentUpdater);
+            Directory.CreateDirectory(Path.GetDirectoryName(route));
+            File.WriteAllText(route, "<html>Service Unavailable</html>");
+            var updater = new Engine.Updater(_log);
+            Assert.ThrowsAny<Exception>(updater.CheckForUpdate);
+            File.Delete(route);
+            _environment.Publish(ServiceUrls.CurrentPhoenixRelease, "2.1.0.0", "UpdatePackage.zip", UpdaterEnvironment.Zip(("ComputerControl.exe", UpdaterEnvironment.Assembly("2.1.0.0"))));
+
+            updater.CheckForUpdate();
+
             Assert.True(RegistryKeys.IsUpdateAvailable);
         }
 

@@ -50,19 +50,25 @@ namespace Briteza.Phoenix.Updater.Engine
             {
                 _log.DebugCallerData(ClassId);
                 _isUpdating = true;
-                _isUpdateAvailable = false;
-                RegistryKeys.IsUpdateAvailable = false;
-                RegistryKeys.IsUpdateInProgress = false;
-
-                if (Validation())
+                try
                 {
-                    DownloadUpdaterInstaller();
-                    DownloadMainApplication();
-                    DownloadResources();
+                    _isUpdateAvailable = false;
+                    RegistryKeys.IsUpdateAvailable = false;
+                    RegistryKeys.IsUpdateInProgress = false;
+
+                    if (Validation())
+                    {
+                        DownloadUpdaterInstaller();
+                        DownloadMainApplication();
+                        DownloadResources();
+                    }
+                }
+                finally
+                {
+                    _isUpdating = false;
+                    RegistryKeys.IsUpdateAvailable = _isUpdateAvailable;
                 }
 
-                _isUpdating = false;
-                RegistryKeys.IsUpdateAvailable = _isUpdateAvailable;
                 _log.DebugCallerData(ClassId, $"New update available: [{_isUpdateAvailable}].");
             }
         }
@@ -79,16 +85,20 @@ namespace Briteza.Phoenix.Updater.Engine
             {
                 _log.DebugCallerData(ClassId);
                 _isUpdating = true;
-
-                if (Validation())
+                try
                 {
-                    RegistryKeys.IsUpdateInProgress = true;
-                    UpdateMainApplication();
+                    if (Validation())
+                    {
+                        RegistryKeys.IsUpdateInProgress = true;
+                        UpdateMainApplication();
+                    }
                 }
-
-                RegistryKeys.IsUpdateAvailable = false;
-                RegistryKeys.IsUpdateInProgress = false;
-                _isUpdating = false;
+                finally
+                {
+                    RegistryKeys.IsUpdateAvailable = false;
+                    RegistryKeys.IsUpdateInProgress = false;
+                    _isUpdating = false;
+                }
             }
         }
 
@@ -104,16 +114,20 @@ namespace Briteza.Phoenix.Updater.Engine
             {
                 _log.DebugCallerData(ClassId);
                 _isUpdating = true;
-
-                if (Validation())
+                try
                 {
-                    RegistryKeys.IsUpdateInProgress = true;
-                    UpdateLauncherApplication();
+                    if (Validation())
+                    {
+                        RegistryKeys.IsUpdateInProgress = true;
+                        UpdateLauncherApplication();
+                    }
                 }
-
-                RegistryKeys.IsUpdateAvailable = false;
-                RegistryKeys.IsUpdateInProgress = false;
-                _isUpdating = false;
+                finally
+                {
+                    RegistryKeys.IsUpdateAvailable = false;
+                    RegistryKeys.IsUpdateInProgress = false;
+                    _isUpdating = false;
+                }
             }
 
             Task.Run(new Action(CheckForUpdate));
