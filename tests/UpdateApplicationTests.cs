@@ -61,6 +61,22 @@ namespace Briteza.Phoenix.Updater.Tests
             Assert.Equal(new[] { "Content" }, Array.ConvertAll(Directory.GetDirectories(_environment.App), Path.GetFileName));
         }
 
+        [Theory]
+        [InlineData("_updateDir")]
+        [InlineData("_backupDir")]
+        public void BackupThatCannotBeRestoredIsKept(string folderLeftByAnInterruptedUpdate)
+        {
+            Directory.CreateDirectory(Path.Combine(_environment.App, folderLeftByAnInterruptedUpdate));
+            File.WriteAllText(Path.Combine(_environment.App, folderLeftByAnInterruptedUpdate, "data.txt"), "older data");
+            PublishPackage(("data.txt", Encoding.UTF8.GetBytes("new data")));
+            var updater = new Engine.Updater(_log);
+            updater.CheckForUpdate();
+
+            updater.UpdateApplication();
+
+            Assert.True(File.Exists(Path.Combine(_environment.App, "_backupDir", "data.txt")));
+        }
+
         [Fact]
         public void NewerInstallerIsRunThroughMsiexecWithItsLogInTheLogsFolder()
         {

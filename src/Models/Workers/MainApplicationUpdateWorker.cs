@@ -196,6 +196,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             
             var backupDirectoryPath = Path.Combine(Paths.ApplicationFolderPath, BackupDirectoryName);
             var temporaryUpdateDirectoryPath = Path.Combine(Paths.ApplicationFolderPath, TemporaryUpdateDirectoryName);
+            var isBackupRestoreFailed = false;
 
             if (!BackupMainApplication(backupDirectoryPath) ||
                 !CreateTemporaryUpdateCopyOfMainApplication(backupDirectoryPath, temporaryUpdateDirectoryPath))
@@ -219,6 +220,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
                 if (!RestoreBackup(backupDirectoryPath))
                 {
                     _log.ErrorCallerData(ClassId, "Failed to restore backup, application might be corrupted!");
+                    isBackupRestoreFailed = true;
                 }
 
                 return false;
@@ -226,7 +228,10 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             finally
             {
                 _log.DebugCallerData(ClassId, "Cleaning up.");
-                backupDirectoryPath.DeleteDirectory();
+                if (!isBackupRestoreFailed)
+                {
+                    backupDirectoryPath.DeleteDirectory();
+                }
                 temporaryUpdateDirectoryPath.DeleteDirectory();
             }
 
@@ -248,8 +253,10 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             {
                 _log.WarnCallerData(ClassId, "Failed to backup current files!", e);
                 // It may fail in the middle and leave some files.
-                RestoreBackup(backupDirectoryPath);
-                backupDirectoryPath.DeleteDirectory();
+                if (RestoreBackup(backupDirectoryPath))
+                {
+                    backupDirectoryPath.DeleteDirectory();
+                }
                 return false;
             }
         }
