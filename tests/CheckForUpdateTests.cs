@@ -42,6 +42,26 @@ namespace Briteza.Phoenix.Updater.Tests
         }
 
         [Fact]
+        public void CheckCompletesWhatAnInterruptedCheckLeftBehind()
+        {
+            Directory.CreateDirectory(Paths.DownloadZipPackageFolderPath);
+            File.WriteAllText(Path.Combine(Paths.DownloadZipPackageFolderPath, "UpdatePackage.zip"), "not unpacked");
+            Directory.CreateDirectory(Paths.DownloadUpdatePackageFolderPath);
+            File.WriteAllText(Path.Combine(Paths.DownloadUpdatePackageFolderPath, "data.txt"), "unpacked");
+            var classifiers = Path.Combine(Paths.DownloadContentFolderPath, "Neural Classifiers");
+            Directory.CreateDirectory(classifiers);
+            File.WriteAllText(Path.Combine(classifiers, "version.json"), "{\"Version\": \"3.0.0\"}");
+            File.WriteAllText(Path.Combine(classifiers, "yolov3-tiny.cfg"), "classifier");
+            _environment.Publish(ServiceUrls.CurrentPhoenixRelease, "2.1.0.0", "UpdatePackage.zip", UpdaterEnvironment.Zip(("ComputerControl.exe", UpdaterEnvironment.Assembly("2.1.0.0"))));
+            _environment.Publish(ServiceUrls.NeuralClassifiersYolo, "3.0.0", "NeuralClassifiers.zip", Encoding.UTF8.GetBytes("not downloaded"));
+
+            new Engine.Updater(_log).CheckForUpdate();
+
+            Assert.True(File.Exists(Path.Combine(Paths.DownloadUpdatePackageFolderPath, Paths.ApplicationName)));
+            Assert.Equal("classifier", File.ReadAllText(Path.Combine(Paths.ContentNeuralClassifiersFolderPath, "yolov3-tiny.cfg")));
+        }
+
+        [Fact]
         public void CheckRunsAgainAfterOneThatFailedOnAnAnswerThatIsNotJson()
         {
             var route = Path.Combine(_environment.Releases, ServiceUrls.CurrentUpdater);

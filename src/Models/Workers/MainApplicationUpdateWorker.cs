@@ -127,7 +127,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
         private bool CheckDownloadedVersion()
         {
             var path = Path.Combine(Paths.DownloadUpdatePackageFolderPath, Paths.ApplicationName);
-            if (!File.Exists(path) && !Paths.DownloadUpdatePackageFolderPath.IsDirectoryEmpty())
+            if (!File.Exists(path) && !File.Exists(_downloadedFile) && !Paths.DownloadUpdatePackageFolderPath.IsDirectoryEmpty())
             {
                 return true;
             }

@@ -46,7 +46,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             if (CheckDownloadedVersion())
             {
                 _log.DebugCallerData(ClassId, "Update files are already downloaded and ready.");
-                return true;
+                return CopyFiles();
             }
 
             return DownloadServerFiles() && ValidateDownloadedServerFiles() && UnzipServerFiles() && CopyFiles();
