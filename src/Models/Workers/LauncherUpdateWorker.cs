@@ -60,8 +60,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
                     return false;
                 }
 
-                File.Delete(_launcher);
-                File.Move(_launcherNew, _launcher);
+                File.Replace(_launcherNew, _launcher, null);
             }
             catch (Exception ex)
             {

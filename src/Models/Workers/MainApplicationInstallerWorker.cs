@@ -190,14 +190,13 @@ namespace Briteza.Phoenix.Updater.Models.Workers
 
                 _log.DebugCallerData(ClassId, "Cleanup.");
                 Cleanup();
+                return resultCode == 0;
             }
             catch (Exception ex)
             {
                 _log.WarnCallerData(ClassId, "Exception during update!", ex);
                 return false;
             }
-
-            return true;
         }
 
         private ServerVersionResponse GetServerVersion()

@@ -47,6 +47,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
 
             return RegistryKeys.IsUpdateAvailable &&
                    Directory.Exists(Paths.DownloadUpdatePackageFolderPath) &&
+                   CheckServerVersion() &&
                    CheckDownloadedVersion();
         }
 
