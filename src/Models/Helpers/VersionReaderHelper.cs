@@ -118,23 +118,25 @@ namespace Briteza.Phoenix.Updater.Models.Helpers
     {
       // Opens HKLM in the given view, so 32-bit and 64-bit uninstall entries can be searched
       // separately.
-      var uninstallRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey(UninstallRegistryPath);
-
-      if (uninstallRegistryKey == null)
+      using (var baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
+      using (var uninstallRegistryKey = baseRegistryKey.OpenSubKey(UninstallRegistryPath))
       {
-        return null;
-      }
-
-      // The first subkey whose DisplayName matches exactly wins. Any later duplicate entries are
-      // ignored.
-      foreach (var key in uninstallRegistryKey.GetSubKeyNames())
-      {
-        using (var appKey = uninstallRegistryKey.OpenSubKey(key))
+        if (uninstallRegistryKey == null)
         {
-          // This comparison is ordinal and case-sensitive.
-          if (appKey.ReadRegistryKey("DisplayName") == name)
+          return null;
+        }
+
+        // The first subkey whose DisplayName matches exactly wins. Any later duplicate entries are
+        // ignored.
+        foreach (var key in uninstallRegistryKey.GetSubKeyNames())
+        {
+          using (var appKey = uninstallRegistryKey.OpenSubKey(key))
           {
-            return appKey.ReadRegistryKey("DisplayVersion");
+            // This comparison is ordinal and case-sensitive.
+            if (appKey.ReadRegistryKey("DisplayName") == name)
+            {
+              return appKey.ReadRegistryKey("DisplayVersion");
+            }
           }
         }
       }
