@@ -1,4 +1,3 @@
-using System;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using Briteza.Common.Logging;
@@ -29,7 +28,7 @@ namespace Briteza.Phoenix.Updater
         protected override void OnStart(string[] args)
         {
             _log.InfoCallerData(ClassId, "Service started.");
-            Task.Run(new Action(_updater.CheckForUpdate));
+            Task.Run(_updater.CheckForUpdate);
         }
 
         protected override void OnCustomCommand(int command)
@@ -38,10 +37,10 @@ namespace Briteza.Phoenix.Updater
             switch (command)
             {
                 case ServiceSignals.StartUpdate:
-                    Task.Run(new Action(_updater.UpdateApplication));
+                    Task.Run(_updater.UpdateApplication);
                     break;
                 case ServiceSignals.LauncherShutdown:
-                    Task.Run(new Action(_updater.UpdateLauncher));
+                    Task.Run(_updater.UpdateLauncher);
                     break;
                 case ServiceSignals.StopService:
                     Stop();

@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Briteza.Common.Logging;
 using Briteza.Phoenix.Updater.Models.Client;
@@ -130,7 +130,7 @@ namespace Briteza.Phoenix.Updater.Engine
                 }
             }
 
-            Task.Run(new Action(CheckForUpdate));
+            Task.Run(CheckForUpdate);
         }
 
         private bool Validation()
@@ -166,8 +166,8 @@ namespace Briteza.Phoenix.Updater.Engine
         private void DownloadResources()
         {
             var workers = _downloadWorker == null
-                ? new System.Collections.Generic.List<IDownloadWorker> { new FeatureFlagsDownloadWorker(_log, _client), new FeatureFlagsEarlyAccessDownloadWorker(_log, _client), new NeuralClassifiersDownloadWorker(_log, _client) }
-                : new System.Collections.Generic.List<IDownloadWorker> { _downloadWorker };
+                ? new List<IDownloadWorker> { new FeatureFlagsDownloadWorker(_log, _client), new FeatureFlagsEarlyAccessDownloadWorker(_log, _client), new NeuralClassifiersDownloadWorker(_log, _client) }
+                : new List<IDownloadWorker> { _downloadWorker };
 
             foreach (var worker in workers)
             {
