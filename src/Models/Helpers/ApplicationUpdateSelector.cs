@@ -33,8 +33,7 @@ namespace Briteza.Phoenix.Updater.Models.Helpers
     /// </summary>
     public IDownloadWorker GetDownloadWorker()
     {
-      var version = GetRelevantApplicationVersion();
-      switch (version)
+      switch (GetRelevantApplicationVersion())
       {
         case RelevantApplicationVersion.ServerInstaller:
           return new MainApplicationInstallerWorker(_log, _client);
@@ -51,8 +50,7 @@ namespace Briteza.Phoenix.Updater.Models.Helpers
     /// </summary>
     public IUpdateWorker GetUpdateWorker()
     {
-      var version = GetRelevantApplicationVersion();
-      switch (version)
+      switch (GetRelevantApplicationVersion())
       {
         case RelevantApplicationVersion.ServerInstaller:
           return new MainApplicationInstallerWorker(_log, _client);
@@ -156,8 +154,7 @@ namespace Briteza.Phoenix.Updater.Models.Helpers
     /// </summary>
     private Version GetInstalledAssemblyVersion()
     {
-      var applicationPath = Paths.ApplicationPath;
-      return _versionReader.ReadVersionFromAssembly(applicationPath);
+      return _versionReader.ReadVersionFromAssembly(Paths.ApplicationPath);
     }
 
     /// <summary>
@@ -165,8 +162,7 @@ namespace Briteza.Phoenix.Updater.Models.Helpers
     /// </summary>
     private Version GetInstalledRegistryVersion()
     {
-      var applicationName = ProductType.InstalledName;
-      return _versionReader.ReadVersionFromRegistry(applicationName);
+      return _versionReader.ReadVersionFromRegistry(ProductType.InstalledName);
     }
   }
 }

@@ -206,17 +206,16 @@ namespace Briteza.Phoenix.Updater.Models.Workers
 
         private Version GetDownloadedVersion()
         {
-            var path = _downloadedFile;
-            var version = _versionReader.ReadVersionFromInstaller(path);
-            _log.DebugCallerData(ClassId, $"Path=[{path}]. Version=[{version}]");
+            var version = _versionReader.ReadVersionFromInstaller(_downloadedFile);
+            _log.DebugCallerData(ClassId, $"Path=[{_downloadedFile}]. Version=[{version}]");
             return version;
         }
 
         private Version GetInstalledVersion()
         {
-            var path = ProductType.InstalledName;
-            var version = _versionReader.ReadVersionFromRegistry(path);
-            _log.DebugCallerData(ClassId, $"Path=[{path}]. Version=[{version}]");
+            var name = ProductType.InstalledName;
+            var version = _versionReader.ReadVersionFromRegistry(name);
+            _log.DebugCallerData(ClassId, $"Path=[{name}]. Version=[{version}]");
             return version;
         }
     }

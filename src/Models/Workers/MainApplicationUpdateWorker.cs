@@ -176,14 +176,14 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             
             if (string.IsNullOrEmpty(_serverVersion.Checksum))
             {
-                _log.WarnCallerData(ClassId, $"No checksum from server, ignoring validation.");
+                _log.WarnCallerData(ClassId, "No checksum from server, ignoring validation.");
 
                 return true;
             }
 
             if (!_downloadedFile.CheckMd5(_serverVersion.Checksum))
             {
-                _log.WarnCallerData(ClassId, $"Checksum validation failed, cleanup.");
+                _log.WarnCallerData(ClassId, "Checksum validation failed, cleanup.");
                 Cleanup();
                 return false;
             }

@@ -149,14 +149,14 @@ namespace Briteza.Phoenix.Updater.Models.Workers
             
             if (string.IsNullOrEmpty(_serverVersion.Checksum))
             {
-                _log.WarnCallerData(ClassId, $"No checksum from server, ignoring validation.");
+                _log.WarnCallerData(ClassId, "No checksum from server, ignoring validation.");
 
                 return true;
             }
 
             if (!_downloadedFile.CheckMd5(_serverVersion.Checksum))
             {
-                _log.WarnCallerData(ClassId, $"Checksum validation failed, cleanup.");
+                _log.WarnCallerData(ClassId, "Checksum validation failed, cleanup.");
                 Cleanup();
                 return false;
             }
@@ -168,7 +168,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
         {
             if (!File.Exists(_downloadedFile))
             {
-                _log.WarnCallerData(ClassId, $"File doesn't exist!");
+                _log.WarnCallerData(ClassId, "File doesn't exist!");
 
                 return false;
             }
@@ -207,9 +207,8 @@ namespace Briteza.Phoenix.Updater.Models.Workers
 
         private Version GetDownloadedVersion()
         {
-            var path = _downloadedFile;
-            var version = _versionReader.ReadVersionFromInstaller(path);
-            _log.DebugCallerData(ClassId, $"Path=[{path}]. Version=[{version}]");
+            var version = _versionReader.ReadVersionFromInstaller(_downloadedFile);
+            _log.DebugCallerData(ClassId, $"Path=[{_downloadedFile}]. Version=[{version}]");
             return version;
         }
 
