@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using Briteza.Phoenix.Updater.Models;
 using Xunit;
 
 namespace Briteza.Phoenix.Updater.Tests
@@ -39,9 +40,9 @@ namespace Briteza.Phoenix.Updater.Tests
             }, true);
 
             Assert.True(checkedOnce.Wait(TimeSpan.FromSeconds(60)), "The service did not check for updates on start.");
-            host.StandardInput.WriteLine("202");
+            host.StandardInput.WriteLine(ServiceSignals.LauncherShutdown);
             Assert.True(launcherUpdated.Wait(TimeSpan.FromSeconds(60)), "The launcher was not updated.");
-            host.StandardInput.WriteLine("255");
+            host.StandardInput.WriteLine(ServiceSignals.StopService);
             Assert.True(host.WaitForExit(60000), "The service did not stop.");
 
             Assert.Equal("new launcher", File.ReadAllText(launcher));

@@ -25,7 +25,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
         /// <summary>
         /// This is the download target. It must match the path that Cleanup removes.
         /// </summary>
-        private readonly string _downloadedFile = Path.Combine(Paths.DownloadUpdatePackageFolderPath, "features.config");
+        private readonly string _downloadedFile = Path.Combine(Paths.DownloadUpdatePackageFolderPath, Constants.FeaturesConfigFileName);
         
 
         #endregion

@@ -27,7 +27,7 @@ namespace Briteza.Phoenix.Updater.Models.Workers
         /// This is the fixed download target in the update folder. Cleanup deletes this same path,
         /// so both must keep pointing at one file.
         /// </summary>
-        private readonly string _downloadedFile = Path.Combine(Paths.DownloadUpdatePackageFolderPath, "features_earlyaccess.config");
+        private readonly string _downloadedFile = Path.Combine(Paths.DownloadUpdatePackageFolderPath, Constants.FeaturesConfigEarlyAccessFileName);
 
 
         #endregion
